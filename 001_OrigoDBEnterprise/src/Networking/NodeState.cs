@@ -1,0 +1,9 @@
+namespace OrigoDB.Enterprise.Networking
+{
+  public enum NodeState
+  {
+    Disconnected,
+    Connecting,
+    Connected
+  }
+}

@@ -1,0 +1,10 @@
+namespace OrigoDB.Service
+{
+    partial class AdminService
+    {
+        /// <summary> 
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+    }
+}
