@@ -13,6 +13,26 @@ namespace OrigoDB.Enterprise.Tools
         }
     }
 
+    public interface IJson
+    {
+    }
+
+    /// <summary>A JSON object whose members read as dynamic members.</summary>
+    public class JsonObject : DynamicObject, IJson
+    {
+        private readonly IDictionary<string, object> _values;
+
+        public JsonObject(IDictionary<string, object> values)
+        {
+            _values = values;
+        }
+
+        public override bool TryGetMember(GetMemberBinder binder, out object result)
+        {
+            return _values.TryGetValue(binder.Name, out result);
+        }
+    }
+
     public class JsonArray : DynamicObject, IEnumerable, IJson
     {
         private readonly List<IJson> _collection;

@@ -163,13 +163,6 @@ namespace OrigoDB.Enterprise.Web
         return CreateResponseObj(result, db);
       }
 
-      private Response HandleGenerateJS(object arg)
-      {
-        Response node = LiveDBJsonHelper.BuildJson();
-        node.ContentType = "text/javascript";
-        return node;
-      }
-
       private static string BuildProxy(string type, string assemblyPath, IClusterServer db)
       {
         var methods = AssemblyHelper.LoadAssembly(assemblyPath).GetType(type).GetMethods(BindingFlags.Public);

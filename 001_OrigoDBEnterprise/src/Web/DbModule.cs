@@ -77,7 +77,7 @@ namespace OrigoDB.Enterprise.Web
         {
             var db = GetDb(name);
 
-            if (db.State != ServerState.Stopped)
+            if (db.State != ServerState.Inactive)
             {
                 throw new NotSupportedException("Can't detach active Db");
             }

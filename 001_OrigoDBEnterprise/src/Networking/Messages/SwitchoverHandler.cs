@@ -44,7 +44,7 @@ namespace OrigoDB.Enterprise.Networking.Messages
         {
             var context = MessageContext.Current;
             context.Server.MasterServer.NetworkNodes.Remove(context.Sender);
-            context.Sender.Send(new NoopMessage(), waitForReceipt: true);
+            context.Sender.Send(new NoopMessage(), true);
             context.Sender.Shutdown();
 			context.Configuration.RemoteSyncEndpoint = context.Sender.Info.LocalSyncEndpoint;
             var switchMessage = new SwitchoverAction {MasterEndpoint = context.Configuration.RemoteSyncEndpoint};

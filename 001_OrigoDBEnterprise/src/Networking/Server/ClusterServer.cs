@@ -3,7 +3,6 @@ using OrigoDB.Core;
 using OrigoDB.Enterprise.Networking.Messages;
 using OrigoDB.Core.Logging;
 using OrigoDB.Core.Linq;
-using OrigoDB.Core.CommandModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;

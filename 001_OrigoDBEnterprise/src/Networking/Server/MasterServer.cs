@@ -134,7 +134,7 @@ namespace OrigoDB.Enterprise.Networking.Server
 
         public override void RoleChanged(ServerRole newRole)
         {
-            if (newRole == ServerRole.Slave || newRole == ServerRole.Standby || newRole == ServerRole.None)
+            if (newRole == ServerRole.Slave || newRole == ServerRole.Standby || newRole == ServerRole.Standalone)
             {
                 Stop();
             }

@@ -69,7 +69,7 @@ namespace OrigoDB.Enterprise.Networking.Server
 
         public override void Stop()
         {
-            if (State == ServerState.Stopped) return;
+            if (State == ServerState.Inactive) return;
             base.Stop();
             _clientListener.Stop(shutdown: false);
         }

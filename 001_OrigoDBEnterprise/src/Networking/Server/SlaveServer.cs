@@ -24,7 +24,7 @@ namespace OrigoDB.Enterprise.Networking.Server {
 		}
 
 		public override void Start() {
-			if (State != ServerState.Stopped)
+			if (State != ServerState.Inactive)
 			    return;
 			base.Start();
 			TcpClient tcpClient = _config.RemoteSyncEndpoint.CreateClient();
@@ -41,13 +41,13 @@ namespace OrigoDB.Enterprise.Networking.Server {
 		}
 
 		public override void RoleChanged(ServerRole newRole) {
-			if (newRole == ServerRole.Master || newRole == ServerRole.Unknown)
+			if (newRole == ServerRole.Master || newRole == ServerRole.Standalone)
 			{
 				Stop();
 				return;
 			}
 		    
-			if (State != ServerState.Stopped)
+			if (State != ServerState.Inactive)
 			{
 				var msg = new NetworkMessage { Payload = new NodeInfo(_config) };
 				SendMessage(msg);
@@ -57,7 +57,7 @@ namespace OrigoDB.Enterprise.Networking.Server {
 		}	
 
 		public override void Stop() {
-			if (State == ServerState.Stopped) return;
+			if (State == ServerState.Inactive) return;
 			base.Stop();
 			if (_networkClient == null) return;
 			_networkClient.NewMessageEvent -= OnNewMessageEvent;
