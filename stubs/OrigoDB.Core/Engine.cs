@@ -29,7 +29,7 @@ namespace OrigoDB.Core
 
         internal CommandJournal(string path)
         {
-            _file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+            _file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
             var formatter = new BinaryFormatter();
             while (_file.Position < _file.Length)
                 _entries.Add((JournalEntry<Command>) formatter.Deserialize(_file));

@@ -117,3 +117,45 @@ namespace OrigoDB.Tests
         }
     }
 }
+
+namespace OrigoDB.Tests
+{
+    using OrigoDB.Enterprise.Web;
+
+    /// <summary>AdminServer started in the test process on free ports, its wizard done with the password "secret1".</summary>
+    public sealed class Admin : IDisposable
+    {
+        public const string Password = "secret1";
+
+        public Admin(bool configure = true)
+        {
+            Port = TestServer.FreePort();
+            ApiPort = TestServer.FreePort();
+            DataDirectory = TestServer.NewFolder();
+            Settings = TestServer.WriteSettings(Port, ApiPort);
+            AdminServer.Start(new[] {Settings});
+            Browser = new Browser(Port);
+            if (configure)
+                Browser.Post("/", "DefaultDataDirectory=" + Uri.EscapeDataString(DataDirectory) + "&Password=" + Password + "&PasswordCopy=" + Password);
+        }
+
+        public int Port { get; private set; }
+        public int ApiPort { get; private set; }
+        public string DataDirectory { get; private set; }
+        public string Settings { get; private set; }
+        public Browser Browser { get; private set; }
+
+        /// <summary>Stops the server and starts a new one on the same settings; a new browser, logged off.</summary>
+        public void Restart()
+        {
+            AdminServer.Instance.Stop();
+            AdminServer.Start(new[] {Settings});
+            Browser = new Browser(Port);
+        }
+
+        public void Dispose()
+        {
+            AdminServer.Instance.Stop();
+        }
+    }
+}
