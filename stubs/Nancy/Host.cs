@@ -76,9 +76,10 @@ namespace Nancy.Hosting.Self
 
         private void Serve(HttpListenerContext listenerContext)
         {
-            var context = new NancyContext {Request = RequestReader.Read(listenerContext.Request), Configuration = _bootstrapper.Configuration};
+            var context = new NancyContext {Configuration = _bootstrapper.Configuration};
             try
             {
+                context.Request = RequestReader.Read(listenerContext.Request);
                 context.Response = _bootstrapper.Pipelines.BeforeRequest.Invoke(context)
                                    ?? _bootstrapper.Conventions.StaticContentsConventions.Select(c => c(context, "/")).FirstOrDefault(r => r != null)
                                    ?? Dispatch(context);
