@@ -153,6 +153,30 @@ namespace OrigoDB.Tests
             Browser = new Browser(Port);
         }
 
+        /// <summary>Hands a licence allowing 127.0.0.1 to the service store: tests begin behind the licence check.</summary>
+        public void License()
+        {
+            var license = new OrigoDB.Enterprise.Configuration.License();
+            license.Hosts.Add("127.0.0.1");
+            AdminServer.Instance.ServiceStore.SetLicense(license);
+        }
+
+        /// <summary>Creates a db of the example model through /db/create; returns the page answered.</summary>
+        public string CreateDb(string name, int nativePort, int syncPort, string role = "Standalone", string remoteSync = "", string autoStart = "")
+        {
+            return Browser.PostMultipart("/db/create", new[]
+            {
+                new[] {"Name", name}, new[] {"DataDirectory", DataDirectory}, new[] {"Native", "127.0.0.1:" + nativePort},
+                new[] {"LocalSync", "127.0.0.1:" + syncPort}, new[] {"RemoteSync", remoteSync}, new[] {"Role", role}, new[] {"AutoStart", autoStart}
+            }, new[] {"files", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExampleModel.dll")});
+        }
+
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 150 && !condition(); i++) System.Threading.Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
         public void Dispose()
         {
             AdminServer.Instance.Stop();

@@ -24,7 +24,7 @@ namespace OrigoDB.Enterprise.Tools
 			var hash = Hash(data);
 			var dsa = new DSACryptoServiceProvider(KeySize);
 			dsa.ImportCspBlob(privateKey);
-		    byte[] signature = dsa.SignHash(hash, null);
+		    byte[] signature = dsa.SignHash(hash, "SHA1");
 			return ConvertToHexString(signature);
 		}
 
