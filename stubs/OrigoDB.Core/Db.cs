@@ -1,10 +1,12 @@
 // Stand-in for the OrigoDB.Core engine library (no registry serves it): an embedded engine behind
 // a proxy of the model, whose void methods run as journaled commands and others as queries.
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Runtime.Serialization.Formatters.Binary;
 
 namespace OrigoDB.Core
 {
@@ -36,7 +38,7 @@ namespace OrigoDB.Core
                 {
                     object result = method.ReturnType == typeof(void)
                         ? _engine.Execute(new ProxyCommand {MethodName = method.Name, Arguments = call.Args})
-                        : _engine.Execute<Model, object>(m => method.Invoke(m, call.Args));
+                        : Copy(_engine.Execute<Model, object>(m => method.Invoke(m, call.Args)));
                     return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
                 }
                 catch (TargetInvocationException e)
@@ -48,6 +50,16 @@ namespace OrigoDB.Core
                     return new ReturnMessage(e, call);
                 }
             }
+        }
+
+        /// <summary>A query's result is a copy, so changing it leaves the model as it was.</summary>
+        private static object Copy(object result)
+        {
+            if (result == null || !result.GetType().IsSerializable) return result;
+            var buffer = new MemoryStream();
+            new BinaryFormatter().Serialize(buffer, result);
+            buffer.Position = 0;
+            return new BinaryFormatter().Deserialize(buffer);
         }
 
         [Serializable]

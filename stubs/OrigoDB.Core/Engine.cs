@@ -59,7 +59,9 @@ namespace OrigoDB.Core
             var buffer = new MemoryStream();
             new BinaryFormatter().Serialize(buffer, entry);
             bytes = buffer.ToArray();
-            return entry;
+            buffer.Position = 0;
+            // the copy that is run, so the model holds what a replay of the journal gives, not the caller's objects
+            return (JournalEntry<Command>) new BinaryFormatter().Deserialize(buffer);
         }
 
         internal void Append(JournalEntry<Command> entry, byte[] bytes)
