@@ -54,6 +54,7 @@ namespace OrigoDB.Tests
 
         public int Status { get; private set; }
         public string Location { get; private set; }
+        public WebHeaderCollection Headers { get; private set; }
 
         public string Get(string path, bool follow = true, string header = null)
         {
@@ -112,6 +113,7 @@ namespace OrigoDB.Tests
             {
                 Status = (int) response.StatusCode;
                 Location = response.Headers["Location"];
+                Headers = response.Headers;
                 return new StreamReader(response.GetResponseStream()).ReadToEnd();
             }
         }
@@ -169,6 +171,15 @@ namespace OrigoDB.Tests
                 new[] {"Name", name}, new[] {"DataDirectory", DataDirectory}, new[] {"Native", "127.0.0.1:" + nativePort},
                 new[] {"LocalSync", "127.0.0.1:" + syncPort}, new[] {"RemoteSync", remoteSync}, new[] {"Role", role}, new[] {"AutoStart", autoStart}
             }, new[] {"files", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExampleModel.dll")});
+        }
+
+        /// <summary>A licence, and a db of the example model created and started.</summary>
+        public void RunningDb(string name, int nativePort = 0, int syncPort = 0, string role = "Standalone", string remoteSync = "")
+        {
+            License();
+            CreateDb(name, nativePort == 0 ? TestServer.FreePort() : nativePort, syncPort == 0 ? TestServer.FreePort() : syncPort, role, remoteSync);
+            Browser.Get("/db/state/" + name + "/start");
+            WaitFor(() => AdminServer.Instance.Dbs[name].State == OrigoDB.Enterprise.Networking.Server.ServerState.Active);
         }
 
         public static void WaitFor(Func<bool> condition)
