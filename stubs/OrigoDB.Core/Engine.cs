@@ -124,7 +124,7 @@ namespace OrigoDB.Core
             {
                 byte[] bytes;
                 var entry = Kernel.CommandJournal.Prepare(command, out bytes);
-                var result = command.Execute(_model);
+                var result = entry.Item.Execute(_model);
                 Kernel.CommandJournal.Append(entry, bytes);
                 return result;
             }
