@@ -35,3 +35,28 @@ namespace OrigoDB.Tests
         }
     }
 }
+
+namespace OrigoDB.Tests
+{
+    public class ServiceTests
+    {
+        /// <summary>Starts and stops the service as the service manager does.</summary>
+        private class ManagedService : OrigoDB.Service.AdminService
+        {
+            public ManagedService(string[] args) : base(args) { }
+            public void ManagerStart() { OnStart(new string[0]); }
+            public void ManagerStop() { OnStop(); }
+        }
+
+        [Fact]
+        public void Service_serves_the_admin_page_on_start_and_closes_the_port_on_stop()
+        {
+            var port = TestServer.FreePort();
+            var service = new ManagedService(new[] {TestServer.WriteSettings(port, TestServer.FreePort())});
+            service.ManagerStart();
+            Assert.Contains("name=\"DefaultDataDirectory\"", new Browser(port).Get("/"));
+            service.ManagerStop();
+            Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", port));
+        }
+    }
+}
