@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace OrigoDB.Enterprise.Networking
 {
@@ -41,9 +42,24 @@ namespace OrigoDB.Enterprise.Networking
             return new TcpListener(Host == "*" ? IPAddress.Any : Dns.GetHostAddresses(Host).First(), Port);
         }
 
+        /// <summary>
+        /// A client connected to this endpoint. A refused connection is tried again for two seconds:
+        /// in a switchover the new master opens its sync endpoint while the old one connects to it.
+        /// </summary>
         public TcpClient CreateClient()
         {
-            return new TcpClient(Host, Port);
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    return new TcpClient(Host, Port);
+                }
+                catch (SocketException e)
+                {
+                    if (e.SocketErrorCode != SocketError.ConnectionRefused || attempt == 10) throw;
+                    Thread.Sleep(200);
+                }
+            }
         }
 
         public override string ToString()
