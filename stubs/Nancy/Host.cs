@@ -235,9 +235,7 @@ namespace Nancy.Hosting.Self
                     files.Add(new HttpFile
                     {
                         Name = Encoding.UTF8.GetString(Latin1.GetBytes(fileName)),
-                        Value = new MemoryStream(Latin1.GetBytes(content)),
-                        ContentType = headers.Split('\n').Where(h => h.StartsWith("Content-Type:", StringComparison.OrdinalIgnoreCase))
-                            .Select(h => h.Substring(13).Trim()).FirstOrDefault()
+                        Value = new MemoryStream(Latin1.GetBytes(content))
                     });
             }
             request.Files = files;

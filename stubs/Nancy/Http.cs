@@ -19,7 +19,6 @@ namespace Nancy
     public class HttpFile
     {
         public string Name { get; set; }
-        public string ContentType { get; set; }
         public Stream Value { get; set; }
     }
 
@@ -104,14 +103,9 @@ namespace Nancy
             return true;
         }
 
-        public override bool TrySetMember(SetMemberBinder binder, object value)
-        {
-            this[binder.Name] = value;
-            return true;
-        }
     }
 
-    /// <summary>A form, query or route value: equal to null when absent, converting to string, bool and numbers.</summary>
+    /// <summary>A form, query or route value: equal to null when absent, converting to string, bool and other types.</summary>
     public class DynamicDictionaryValue : DynamicObject
     {
         private readonly object _value;
@@ -120,9 +114,6 @@ namespace Nancy
         {
             _value = value;
         }
-
-        public bool HasValue { get { return _value != null; } }
-        public object Value { get { return _value; } }
 
         public static implicit operator string(DynamicDictionaryValue value)
         {
@@ -137,16 +128,11 @@ namespace Nancy
             return text.Equals("true", StringComparison.OrdinalIgnoreCase) || text.Equals("on", StringComparison.OrdinalIgnoreCase);
         }
 
-        public static implicit operator int(DynamicDictionaryValue value)
-        {
-            return Convert.ToInt32(value._value);
-        }
-
         public static bool operator ==(DynamicDictionaryValue value, object other)
         {
             var present = !ReferenceEquals(value, null) && value._value != null;
             if (other == null) return !present;
-            return present && value._value.ToString() == (other is DynamicDictionaryValue ? ((DynamicDictionaryValue) other)._value + "" : other.ToString());
+            return present && value._value.ToString() == other.ToString();
         }
 
         public static bool operator !=(DynamicDictionaryValue value, object other)

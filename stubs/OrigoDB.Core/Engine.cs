@@ -12,7 +12,6 @@ namespace OrigoDB.Core
     public class JournalEntry
     {
         public long Id { get; set; }
-        public DateTime Created { get; set; }
     }
 
     [Serializable]
@@ -55,7 +54,7 @@ namespace OrigoDB.Core
 
         internal JournalEntry<Command> Prepare(Command command, out byte[] bytes)
         {
-            var entry = new JournalEntry<Command> {Id = LastEntryId + 1, Created = DateTime.Now, Item = command};
+            var entry = new JournalEntry<Command> {Id = LastEntryId + 1, Item = command};
             var buffer = new MemoryStream();
             new BinaryFormatter().Serialize(buffer, entry);
             bytes = buffer.ToArray();
