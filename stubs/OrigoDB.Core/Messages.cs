@@ -47,13 +47,23 @@ namespace OrigoDB
     {
         public ClusterInfo()
         {
-            Slaves = new Dictionary<string, int>();
+            Slaves = new SlaveList();
         }
 
         public Guid Id { get; set; }
         public string MasterHost { get; set; }
         public int MasterPort { get; set; }
-        public Dictionary<string, int> Slaves { get; set; }
+        public SlaveList Slaves { get; set; }
+    }
+
+    /// <summary>One entry per slave: its native endpoint's host and port (several slaves may share a host).</summary>
+    [Serializable]
+    public class SlaveList : List<KeyValuePair<string, int>>
+    {
+        public void Add(string host, int port)
+        {
+            Add(new KeyValuePair<string, int>(host, port));
+        }
     }
 
     [Serializable]

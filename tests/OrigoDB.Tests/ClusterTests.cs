@@ -71,15 +71,23 @@ namespace OrigoDB.Tests
         {
             using (var admin = new Admin())
             {
-                var native = TestServer.FreePort();
-                admin.RunningDb("todo", native);
+                int native = TestServer.FreePort(), sync = TestServer.FreePort();
+                admin.RunningDb("todo", native, sync, "Master");
+                var slaves = new[] {TestServer.FreePort(), TestServer.FreePort()};
+                foreach (var port in slaves)
+                {
+                    admin.CreateDb("slave" + port, port, TestServer.FreePort(), "Slave", "127.0.0.1:" + sync);
+                    Db("slave" + port).Start();
+                }
+                Admin.WaitFor(() => Db("todo").MasterServer.ClusterInformation.Slaves.Count == 2);
                 using (var client = new NativeClient(native))
                 {
                     client.Send(new ClientInfo {Payload = "tester"});
                     Assert.Equal(1, client.Ask(new NetworkMessage {Payload = new AddItem {Item = "milk"}}).Payload);
                     Assert.Equal(new[] {"milk"}, client.Ask(new NetworkMessage {Payload = new FindItems {Text = "mi"}}).Payload);
                     Assert.Equal("tester", Db("todo").NativeServer.GetClientsCount().Single().Key.Name);
-                    Assert.IsType<ClusterInfoResponse>(client.Ask(new ClusterInfoRequest()));
+                    var info = ((ClusterInfoResponse) client.Ask(new ClusterInfoRequest())).ClusterInfo;
+                    Assert.Equal(slaves.Select(p => "127.0.0.1:" + p).OrderBy(e => e), info.Slaves.Select(e => e.Key + ":" + e.Value).OrderBy(e => e));
                     Assert.IsType<NoopMessage>(client.Ask(new NoopMessage()));
                     ((ClusterServer) Db("todo")).State = ServerState.Transitioning;
                     Assert.IsType<TransitioningMessage>(client.Ask(new NetworkMessage {Payload = new AddItem {Item = "x"}}).Payload);
@@ -95,7 +103,7 @@ namespace OrigoDB.Tests
                 int masterNative, slaveNative;
                 MasterAndSlave(admin, out masterNative, out slaveNative);
                 Assert.Equal(1, Items("slave"));
-                Assert.Equal(slaveNative, Db("master").MasterServer.ClusterInformation.Slaves["127.0.0.1"]);
+                Assert.Equal(slaveNative, Db("master").MasterServer.ClusterInformation.Slaves.Single().Value);
                 using (var client = new NativeClient(slaveNative))
                 {
                     var redirect = (RedirectMessage) client.Ask(new NetworkMessage {Payload = new AddItem {Item = "x"}}).Payload;
