@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Configuration.Install;
 using System.ServiceProcess;
 using System.Text;
@@ -55,7 +56,8 @@ namespace OrigoDB.Service
             {
                 // This stops any running service with the same name before reinstalling. The
                 // exception thrown when no such service exists is ignored.
-                new ServiceController(this.serviceInstaller1.ServiceName).Stop();
+                using (var controller = new ServiceController(this.serviceInstaller1.ServiceName))
+                    controller.Stop();
             }
             catch (Exception)
             {
@@ -79,7 +81,7 @@ namespace OrigoDB.Service
                 sb.Append('"');
             }
             sb.Append(" --service ");
-            sb.Append(string.Join(" ", Args));
+            sb.Append(string.Join(" ", Args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)));
             Context.Parameters["assemblypath"] = sb.ToString();
             base.Install(stateSaver);
         }

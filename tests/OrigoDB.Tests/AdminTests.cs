@@ -71,6 +71,11 @@ namespace OrigoDB.Tests
                 Assert.Contains("127.0.0.1:" + admin.ApiPort, page);
                 Assert.Contains("Endpoint is malformed", browser.Post("/settings", "ApiEndpoint=127.0.0.1:port"));
                 admin.CreateDb("todo", TestServer.FreePort(), TestServer.FreePort());
+                var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                taken.Start();
+                Assert.Contains("could not be started", browser.Post("/settings", "ApiEndpoint=" + taken.LocalEndpoint));
+                taken.Stop();
+                Assert.Contains("Db is Inactive", new Browser(admin.ApiPort).Post("/api/1/todo", "{}", "application/json"));
                 var apiPort = TestServer.FreePort();
                 Assert.Contains("Settings saved!", browser.Post("/settings", "ApiEndpoint=127.0.0.1:" + apiPort));
                 Assert.Contains("Db is Inactive", new Browser(apiPort).Post("/api/1/todo", "{}", "application/json"));

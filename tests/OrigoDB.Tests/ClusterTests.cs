@@ -1,10 +1,14 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Runtime.Serialization.Formatters.Binary;
 using ExampleModel;
 using OrigoDB;
 using OrigoDB.Enterprise.Configuration;
+using OrigoDB.Enterprise.Networking;
 using OrigoDB.Enterprise.Networking.Server;
 using OrigoDB.Enterprise.Web;
 using Xunit;
@@ -153,12 +157,35 @@ namespace OrigoDB.Tests
         }
 
         [Fact]
+        public void Node_throws_the_error_a_reply_reports_and_refuses_a_reply_of_other_framework_types()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var replies = new[] {new NetworkMessage {Error = new InvalidOperationException("failed there")}, new NetworkMessage {Payload = new StringBuilder("x")}};
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                using (var peer = listener.AcceptTcpClient())
+                    foreach (var reply in replies)
+                    {
+                        new BinaryFormatter().Deserialize(peer.GetStream());
+                        new BinaryFormatter().Serialize(peer.GetStream(), reply);
+                    }
+            });
+            var node = new NetworkNode {Connection = new TcpClient("127.0.0.1", ((IPEndPoint) listener.LocalEndpoint).Port)};
+            Assert.Equal("failed there", Assert.Throws<InvalidOperationException>(() => node.SendAndReceive(new NoopMessage())).Message);
+            Assert.Null(node.SendAndReceive(new NoopMessage()));
+            listener.Stop();
+        }
+
+        [Fact]
         public void Switchover_makes_the_slave_master_and_the_old_master_its_slave()
         {
             using (var admin = new Admin())
             {
                 int masterNative, slaveNative;
                 MasterAndSlave(admin, out masterNative, out slaveNative);
+                admin.Browser.Get("/db/switchover/master/nobody");
+                Assert.Equal(ServerState.Active, Db("master").State);
                 admin.Browser.Get("/db/switchover/slave");
                 Admin.WaitFor(() => Db("slave").Config.Role == ServerRole.Master && Db("master").Config.Role == ServerRole.Slave
                                     && Db("master").State == ServerState.Active && Db("slave").MasterServer.NetworkNodes.Any(n => n.Name == "master"));

@@ -49,6 +49,16 @@ namespace OrigoDB.Tests
         }
 
         [Fact]
+        public void Install_passes_each_service_argument_as_one_token()
+        {
+            OrigoDB.Service.ProjectInstaller.Args = new[] {"/data/my settings.xml"};
+            var installer = new OrigoDB.Service.ProjectInstaller {Context = new System.Configuration.Install.InstallContext()};
+            installer.Context.Parameters["assemblypath"] = "/opt/origodb.server.exe";
+            installer.Install(new System.Collections.Hashtable());
+            Assert.Equal("\"/opt/origodb.server.exe\" --service \"/data/my settings.xml\"", installer.Context.Parameters["assemblypath"]);
+        }
+
+        [Fact]
         public void Service_serves_the_admin_page_on_start_and_closes_the_port_on_stop()
         {
             var port = TestServer.FreePort();

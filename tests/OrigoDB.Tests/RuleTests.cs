@@ -53,6 +53,19 @@ namespace OrigoDB.Tests
         }
 
         [Fact]
+        public void Service_store_keeps_its_password_through_a_snapshot()
+        {
+            var store = new OrigoDB.Enterprise.Web.OrigoDBServiceModel();
+            store.SetPassword("root", OrigoDB.Core.Utilities.HashUtility.CreateHashWithRandomSalt("secret1", 8));
+            var snapshot = new MemoryStream();
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(snapshot, store);
+            snapshot.Position = 0;
+            var restored = (OrigoDB.Enterprise.Web.OrigoDBServiceModel) new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(snapshot);
+            Assert.False(restored.ValidatePassword("root", "wrong1"));
+            Assert.True(restored.ValidatePassword("root", "secret1"));
+        }
+
+        [Fact]
         public void Server_configuration_writes_a_set_value_back()
         {
             var path = TestServer.WriteSettings(1, 2);

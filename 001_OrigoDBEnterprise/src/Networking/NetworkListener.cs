@@ -62,10 +62,13 @@ namespace OrigoDB.Enterprise.Networking
             Listener.Stop();
             if (!shutdown) return;
          
-            foreach (NetworkNode client in Clients)
-                client.Shutdown();
+            lock (Clients)
+            {
+                foreach (NetworkNode client in Clients)
+                    client.Shutdown();
 
-            Clients.Clear();
+                Clients.Clear();
+            }
         }
 
         private void StartListening(object state)

@@ -120,7 +120,7 @@ namespace OrigoDB.Enterprise.Networking
 			message.RequiresAcknowledgement = true;
 			object payload = null;
 			var stream = GetStream();
-			var formatter = new BinaryFormatter();
+			var formatter = new BinaryFormatter { Binder = new MessageBinder() };
 			try
 			{
                 _synchronizer.EnterWriteLock();
@@ -151,6 +151,8 @@ namespace OrigoDB.Enterprise.Networking
                     return default(R);
                 }
                 _log.Exception(exception);
+                // a reply reporting failure reaches the caller
+                if (exception == message.Error) throw;
 			}
 			finally
 			{	
@@ -203,7 +205,7 @@ namespace OrigoDB.Enterprise.Networking
             OnClientConnected();
 
             var stream = GetStream();
-            var formatter = new BinaryFormatter();
+            var formatter = new BinaryFormatter { Binder = new MessageBinder() };
             //We are (likely) dependent on the Stream/Socket throwing an error sooner or later
             while (Connection.Client.Connected && !Messages.IsCompleted)
             {

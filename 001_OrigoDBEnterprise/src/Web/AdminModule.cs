@@ -74,7 +74,15 @@ namespace OrigoDB.Enterprise.Web
             if (!string.IsNullOrEmpty(model.ApiEndpoint))
             {
                 Endpoint endpoint = Endpoint.Parse(model.ApiEndpoint, null);
-                AdminServer.Instance.UpdateApiSettings(endpoint);
+                try
+                {
+                    AdminServer.Instance.UpdateApiSettings(endpoint);
+                }
+                catch (InvalidOperationException e)
+                {
+                    model.Errors.Add(e.Message);
+                    return View["settings/index", model];
+                }
             }
 
             model.Messages.Add("Settings saved!");

@@ -95,6 +95,7 @@ namespace OrigoDB.Enterprise.Web
         {
             if(apiEndpoint.Host == WebEndpoint.Host && apiEndpoint.Port == WebEndpoint.Port) return;
             var start = _apiHost != null;
+            string oldHost = Configuration.ApiHost, oldPort = Configuration.ApiPort;
             StopApiHost();
 
 
@@ -104,6 +105,14 @@ namespace OrigoDB.Enterprise.Web
             if (start || startAfterUpdate)
             {
                 StartApiHost();
+                if (_apiHost == null)
+                {
+                    // the endpoint could not be bound: the API goes on where it was
+                    Configuration.ApiHost = oldHost;
+                    Configuration.ApiPort = oldPort;
+                    StartApiHost();
+                    throw new InvalidOperationException("The API endpoint " + apiEndpoint + " could not be started.");
+                }
             }
 
         }
@@ -124,6 +133,7 @@ namespace OrigoDB.Enterprise.Web
                 catch (System.Net.HttpListenerException e)
                 {
                     _log.Error(e.Message);
+                    _apiHost = null;
                     return;
                 }
                 ApiEndpoint = new Endpoint(apihost, port);

@@ -107,9 +107,9 @@ namespace OrigoDB.Enterprise.Web
                                      .GetTypes()
                                      .Where(t => t.IsSubclassOf(typeof (Command)) || t.IsSubclassOf(typeof (Query)))
                                      .ToArray();
+          return
+            _types[assemblyPath].FirstOrDefault(t => t.Name.Equals(typeName, StringComparison.OrdinalIgnoreCase));
         }
-        return
-          _types[assemblyPath].FirstOrDefault(t => t.Name.Equals(typeName, StringComparison.OrdinalIgnoreCase));
       }
 
       object HandleExecute(string dbName, string type)

@@ -130,7 +130,7 @@ namespace OrigoDB.Enterprise.Web
         {
             var db = GetDb(dbName);
             var queries = ServiceStore.QueriesForType(db.Config.ModelType);
-            queries.Sort((q1, q2) => q1.Edited > q2.Edited ? -1 : 1);
+            queries.Sort((q1, q2) => q2.Edited.CompareTo(q1.Edited));
             var model = new QueriesModel(db) {Queries = queries, Server = db};
             return View["db/queries", model];
         }
@@ -161,6 +161,7 @@ namespace OrigoDB.Enterprise.Web
 
         private string GetQueryResult(IClusterServer db, string query)
         {
+            if (query.IndexOf("@{") < 0) query = "@{}" + query;
             query = query.Insert(query.IndexOf("@{") + 2, string.Format("\r\nvar Query = new Func<Func<{0},dynamic>,dynamic>(m => Model.Execute(m));\r\nFunc<object,string> Json = OrigoDB.Enterprise.Tools.JsonHelper.ToJson;", db.Config.ModelType));
             return RazorEngine.Razor.Parse(query, db);
         }

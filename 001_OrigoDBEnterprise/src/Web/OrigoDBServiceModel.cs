@@ -20,7 +20,6 @@ namespace OrigoDB.Enterprise.Web
         private License _license;
         private readonly Dictionary<string, DbConfiguration> _serverConfigurations = new Dictionary<string, DbConfiguration>(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, Dictionary<string, WebQuery>> _webQueries = new Dictionary<string, Dictionary<string, WebQuery>>(StringComparer.OrdinalIgnoreCase);
-        [NonSerialized] 
         private string _password = string.Empty;
 
         protected override internal void SnapshotRestored()

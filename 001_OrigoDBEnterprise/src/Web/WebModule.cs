@@ -151,10 +151,12 @@ namespace OrigoDB.Enterprise.Web
                     File.Delete(outputfilePath);
                 }
 
-                var outputFile = File.Open(outputfilePath, FileMode.Create);
-                file.Value.CopyTo(outputFile);
-                outputFile.Flush();
-                outputFile.Close();
+                using (var outputFile = File.Open(outputfilePath, FileMode.Create))
+                {
+                    file.Value.CopyTo(outputFile);
+                    outputFile.Flush();
+                    outputFile.Close();
+                }
             }
         }
     }

@@ -50,6 +50,7 @@ namespace OrigoDB.Enterprise.Networking.Server
                 return;
             }
             InitiateServer(newRole);
+            if (State == ServerState.Inactive) return;
             ServerRole oldRole = _config.Role;
             _config.Role = newRole;
             FireRoleChangedEvent(oldRole, newRole);
@@ -82,8 +83,9 @@ namespace OrigoDB.Enterprise.Networking.Server
                 {
                     if (String.IsNullOrEmpty(node)) throw new ArgumentException("Node name is required.", "node");
                     _log.Info("{0} switchover with {1}", Config.Name, node);
+                    var target = MasterServer.NetworkNodes.Single(n => n.Name.Equals(node,StringComparison.OrdinalIgnoreCase));
                     State = ServerState.Transitioning;
-                    MasterServer.SwitchOver(MasterServer.NetworkNodes.Single(n => n.Name.Equals(node,StringComparison.OrdinalIgnoreCase)));
+                    MasterServer.SwitchOver(target);
                 }
                 else
                 {
@@ -149,6 +151,7 @@ namespace OrigoDB.Enterprise.Networking.Server
         {
             ThrowIfInactive();
             _log.Debug("{0} is executing Query : {1}", Config.Name, query.GetType().Name);
+            if (_engine == null) return new TransitioningMessage(1000);
             return _engine.Execute(query);
         }
 
@@ -288,7 +291,8 @@ namespace OrigoDB.Enterprise.Networking.Server
             {
                 try
                 {
-                    _engine = EngineFactory.CreateOrLoadEngine(_config);
+                    // a role change keeps the engine that is open
+                    _engine = _engine ?? EngineFactory.CreateOrLoadEngine(_config);
                     var assembly = AssemblyHelper.LoadAssembly(_config.AssemblyPath);
                     _modelType = assembly.GetType(_config.ModelType);
                     NativeServer.RoleChanged(role);
