@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using OrigoDB.Enterprise.Configuration;
 using OrigoDB.Enterprise.Networking;
 using OrigoDB.Enterprise.Tools;
+using OrigoDB.Enterprise.Web;
 using Xunit;
 
 namespace OrigoDB.Tests
@@ -55,12 +57,12 @@ namespace OrigoDB.Tests
         [Fact]
         public void Service_store_keeps_its_password_through_a_snapshot()
         {
-            var store = new OrigoDB.Enterprise.Web.OrigoDBServiceModel();
+            var store = new OrigoDBServiceModel();
             store.SetPassword("root", OrigoDB.Core.Utilities.HashUtility.CreateHashWithRandomSalt("secret1", 8));
             var snapshot = new MemoryStream();
-            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(snapshot, store);
+            new BinaryFormatter().Serialize(snapshot, store);
             snapshot.Position = 0;
-            var restored = (OrigoDB.Enterprise.Web.OrigoDBServiceModel) new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(snapshot);
+            var restored = (OrigoDBServiceModel) new BinaryFormatter().Deserialize(snapshot);
             Assert.False(restored.ValidatePassword("root", "wrong1"));
             Assert.True(restored.ValidatePassword("root", "secret1"));
         }
