@@ -31,10 +31,10 @@ namespace OrigoDB.Service
 
         private string GetDisplayName()
         {
-            string text = "OrigoDb Server";
+            string displayName = "OrigoDb Server";
             if (!string.IsNullOrEmpty(InstanceName))
-                text = text + " (" + InstanceName + ")";
-            return text;
+                displayName = displayName + " (" + InstanceName + ")";
+            return displayName;
         }
 
         public ProjectInstaller()

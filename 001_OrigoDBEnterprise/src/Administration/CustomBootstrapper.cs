@@ -79,8 +79,7 @@ namespace OrigoDB.Enterprise.Administration
 
     Nancy.Responses.EmbeddedFileResponse GetEmbeddedFileResponse(NancyContext ctx, string path)
     {
-      var response = new Nancy.Responses.EmbeddedFileResponse(GetType().Assembly, path, Path.GetFileName(ctx.Request.Url.Path));
-      return response;
+      return new Nancy.Responses.EmbeddedFileResponse(GetType().Assembly, path, Path.GetFileName(ctx.Request.Url.Path));
     }
 
     protected override NancyInternalConfiguration InternalConfiguration

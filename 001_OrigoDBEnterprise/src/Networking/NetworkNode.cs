@@ -170,7 +170,7 @@ namespace OrigoDB.Enterprise.Networking
 
         public bool Sync { get; set; }
 
-		public void Send(NetworkMessage message, bool supressDisconnect = true)
+		public void Send(NetworkMessage message, bool suppressDisconnect = true)
 		{
 			try
 			{
@@ -181,7 +181,7 @@ namespace OrigoDB.Enterprise.Networking
 			}
 			catch(Exception exception)
 			{
-                if (supressDisconnect)
+                if (suppressDisconnect)
                 {
                     if (exception is IOException || exception is SocketException)
                     {

@@ -18,15 +18,13 @@ namespace OrigoDB.Enterprise.Tools
         {
             using (var reader = new StreamReader(stream))
             {
-                var result = JsonConvert.DeserializeObject<T>(reader.ReadToEnd(), _serializerSettings);
-                return result;
+                return JsonConvert.DeserializeObject<T>(reader.ReadToEnd(), _serializerSettings);
             }
         }
 
         public static object FromJson(string json, System.Type type)
         {
-            object result = JsonConvert.DeserializeObject(json, type);
-            return result;
+            return JsonConvert.DeserializeObject(json, type);
         }
 
         public static void ToJson(object obj, Stream stream, bool indented)
@@ -41,8 +39,7 @@ namespace OrigoDB.Enterprise.Tools
         public static string ToJson(object obj, bool indented)
         {
             var formatting = indented ? Formatting.Indented : Formatting.None;
-            var json = JsonConvert.SerializeObject(obj, formatting, _serializerSettings);
-            return json;
+            return JsonConvert.SerializeObject(obj, formatting, _serializerSettings);
         }
 
         public static string ToJson(object obj)

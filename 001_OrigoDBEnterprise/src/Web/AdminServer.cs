@@ -65,8 +65,8 @@ namespace OrigoDB.Enterprise.Web
 
             if (!string.IsNullOrEmpty(Configuration.DefaultDataDirectory))
             {
-                var originPath = Path.Combine(Configuration.DefaultDataDirectory, ".origo");
-                if (Directory.Exists(originPath))
+                var storePath = Path.Combine(Configuration.DefaultDataDirectory, ".origo");
+                if (Directory.Exists(storePath))
                 {
                     LoadOrCreateServiceStore();
                 }
@@ -76,7 +76,7 @@ namespace OrigoDB.Enterprise.Web
 
         private void StartAdminHost()
         {
-            WebEndpoint = new Endpoint(Configuration["adminhost"] ?? "127.0.0.1", Convert.ToInt32(Configuration["adminport"] ?? "8080"));
+            WebEndpoint = new Endpoint(Configuration.AdminHost ?? "127.0.0.1", Convert.ToInt32(Configuration.AdminPort ?? "8080"));
             _adminHost = new NancyHost(new CustomBootstrapper(), new Uri(string.Format("http://{0}:{1}/", WebEndpoint.Host, WebEndpoint.Port)));
 
             try
@@ -148,12 +148,12 @@ namespace OrigoDB.Enterprise.Web
 
         private void LoadOrCreateServiceStore()
         {
-            if (!(this.ServiceStore == null))
+            if (ServiceStore != null)
             {
                 return;
             }
 
-            this.ServiceStore = OrigoDB.Core.Db.For<OrigoDBServiceModel>("mode=embedded;location=" + Path.Combine(Configuration.DefaultDataDirectory, ".origo"));
+            ServiceStore = OrigoDB.Core.Db.For<OrigoDBServiceModel>("mode=embedded;location=" + Path.Combine(Configuration.DefaultDataDirectory, ".origo"));
             LoadExistingDbs();
         }
 

@@ -60,9 +60,9 @@ namespace OrigoDB.Enterprise.Web
         response.result = result;
         response.ok = true;
         response.state = db.State.ToString().ToLower();
-        Response node = JsonHelper.ToJson(response, false);
-        node.ContentType = "application/json";
-        return node;
+        Response jsonResponse = JsonHelper.ToJson(response, false);
+        jsonResponse.ContentType = "application/json";
+        return jsonResponse;
       }
 
       private static Response CreateErrorObj(string message, IClusterServer db)
@@ -71,9 +71,9 @@ namespace OrigoDB.Enterprise.Web
         response.ok = false;
         response.result = message.Trim();
         response.state = db.State.ToString().ToLower();
-        Response node = JsonHelper.ToJson(response, false);
-        node.ContentType = "application/json";
-        return node;
+        Response jsonResponse = JsonHelper.ToJson(response, false);
+        jsonResponse.ContentType = "application/json";
+        return jsonResponse;
       }
 
       private bool IsRequestAllowed(IClusterServer db, out Response response)

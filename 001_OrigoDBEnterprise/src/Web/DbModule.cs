@@ -13,7 +13,6 @@ using OrigoDB.Enterprise.Configuration;
 using OrigoDB.Enterprise.Networking.Server;
 using OrigoDB.Enterprise.Web.Models;
 using OrigoDB.Enterprise.Networking;
-using System.Collections.Generic;
 using OrigoDB.Enterprise.Tools;
 
 namespace OrigoDB.Enterprise.Web
@@ -503,9 +502,9 @@ namespace OrigoDB.Enterprise.Web
                     var loaded = GetActiveDbs().FirstOrDefault();
                     if (loaded != null)
                     {
-                        var model1 = new IndexModel(db);
-                        model1.Errors.Add("Please stop the loaded db before loading this db.");
-                        return View["db/status", model1];
+                        var errorModel = new IndexModel(db);
+                        errorModel.Errors.Add("Please stop the loaded db before loading this db.");
+                        return View["db/status", errorModel];
                     }
                     db.Start();
                 }

@@ -23,9 +23,9 @@ namespace OrigoDB.Enterprise.Web
             After += AddHeaders;
         }
 
-        private void AddHeaders(NancyContext obj)
+        private void AddHeaders(NancyContext ctx)
         {
-            obj.Response.Headers["Access-Control-Allow-Origin"] = "*";
+            ctx.Response.Headers["Access-Control-Allow-Origin"] = "*";
         }
 
         public bool Authed

@@ -17,10 +17,7 @@ namespace OrigoDB.Enterprise.Networking.Server
 
         public Dictionary<NetworkNode, int> GetClientsCount()
         {
-             var grp = _clientListener.Clients.GroupBy(c => c.Name);
-
-			 Dictionary<NetworkNode, int> count = grp.ToDictionary(c => c.First(), c => c.Count());
-			 return count;
+             return _clientListener.Clients.GroupBy(c => c.Name).ToDictionary(c => c.First(), c => c.Count());
         }
 
 	    public NativeServer(DbConfiguration config)
