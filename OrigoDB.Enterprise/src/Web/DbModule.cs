@@ -59,7 +59,7 @@ namespace OrigoDB.Enterprise.Web
             {
                 if (model.IsModelValid())
                 {
-                    var config = Configuration.DbConfiguration.FromFile(model.Path);
+                    var config = DbConfiguration.FromFile(model.Path);
                     SetDb(config.Name, config.CreateServer());
                     return Response.AsRedirect("/db/status/" + config.Name);
                 }
